@@ -19,7 +19,7 @@ namespace SCProgrammerDotNetHelpers.CheckSum
             int poly;
 
             thebit = 0x01;
-            poly = 0xC001;
+            poly = 0xC0C1;
             entry = 0;
             while (thebit != 0)
             {

@@ -161,6 +161,30 @@ namespace SCProgrammerDotNetHelpers.USB
             return DeviceFound;
         }
       
+        //Read one report from target
+        public unsafe bool Read(byte[] buffer)
+        {
+            int bytesRead = 0;
+            bool status;
+            fixed (byte* pBuffer = buffer)
+            {
+                status = ReadFile(HIDHandle, pBuffer, buffer.Length, &bytesRead, 0);
+            }
+            return (status && bytesRead == buffer.Length);
+        }
+
+        //Write one report to target
+        public unsafe bool Write(byte[] buffer)
+        {
+            int bytesWritten = 0;
+            bool status;
+            fixed (byte* pBuffer = buffer)
+            {
+                status = WriteFile(HIDHandle, pBuffer, buffer.Length, &bytesWritten, 0);
+            }
+            return (status && bytesWritten == buffer.Length);
+        }
+
         public  void TerminateUSBThread()
         {            
             CloseHandle(HIDHandle);            
