@@ -15,9 +15,9 @@
 
 typedef struct { int Size; unsigned short VendorID, ProductID, VersionNumber; } HIDD_ATTRIBUTES;
 
-static unsigned char config[MEMORY], received[MEMORY];
+static unsigned char config[MEMORY];
 static int configCount, configCrc;
-static int open_, receiving, expectedCrc, expectedCount, receivedCount, readIndex;
+static int opened, receiving, expectedCrc, expectedCount, receivedCount, readIndex;
 static unsigned char answer[REPORT];
 static int answerWaiting;
 
@@ -44,10 +44,9 @@ static void board(const unsigned char *report)
 {
     if (receiving) {
         for (int x = 1; x < REPORT && receivedCount < expectedCount; x++)
-            received[receivedCount++] = report[x];
-        int done = receivedCount == expectedCount, passed = done && crc16(received, receivedCount) == expectedCrc;
+            config[receivedCount++] = report[x];
+        int done = receivedCount == expectedCount, passed = done && crc16(config, receivedCount) == expectedCrc;
         if (passed) {
-            memcpy(config, received, receivedCount);
             configCount = receivedCount;
             configCrc = expectedCrc;
         }
@@ -108,14 +107,14 @@ int CreateFile(const char *fileName, unsigned int access, unsigned int shareMode
 {
     if (strcmp(fileName, DEVICE_PATH) != 0 || getenv("MPC03_UNPLUGGED") != NULL)
         return -1;
-    open_ = 1;
+    opened = 1;
     receiving = answerWaiting = 0;
     return DEVICE_HANDLE;
 }
 
 int HidD_GetAttributes(int handle, HIDD_ATTRIBUTES *attributes)
 {
-    if (handle != DEVICE_HANDLE || !open_)
+    if (handle != DEVICE_HANDLE || !opened)
         return 0;
     attributes->VendorID = 0x107C;
     attributes->ProductID = 0x0003;
@@ -125,16 +124,16 @@ int HidD_GetAttributes(int handle, HIDD_ATTRIBUTES *attributes)
 
 int CloseHandle(int handle)
 {
-    if (handle != DEVICE_HANDLE || !open_)
+    if (handle != DEVICE_HANDLE || !opened)
         return 0;
-    open_ = 0;
+    opened = 0;
     return 1;
 }
 
 int ReadFile(int handle, unsigned char *buffer, int count, int *read, int overlapped)
 {
     *read = 0;
-    if (handle != DEVICE_HANDLE || !open_ || !answerWaiting || count != REPORT)
+    if (handle != DEVICE_HANDLE || !opened || !answerWaiting || count != REPORT)
         return 0;
     memcpy(buffer, answer, REPORT);
     answerWaiting = 0;
@@ -145,7 +144,7 @@ int ReadFile(int handle, unsigned char *buffer, int count, int *read, int overla
 int WriteFile(int handle, const unsigned char *buffer, int count, int *written, int overlapped)
 {
     *written = 0;
-    if (handle != DEVICE_HANDLE || !open_ || count != REPORT)
+    if (handle != DEVICE_HANDLE || !opened || count != REPORT)
         return 0;
     board(buffer);
     *written = REPORT;
