@@ -3,6 +3,7 @@
  * PID 0x0003, version 0x0100) that takes and hands back its configuration
  * the way MPC03Functions speaks to it. Not part of the library: Mono loads
  * it in place of those DLLs through SCProgrammerDotNetHelpers.dll.config.
+ * Its handles are pointers, as in a 64-bit process on Windows.
  * Setting MPC03_UNPLUGGED unplugs the board. */
 #include <stdlib.h>
 #include <string.h>
@@ -10,14 +11,14 @@
 #define REPORT 9
 #define MEMORY 65536
 #define DEVICE_PATH "\\\\?\\hid#vid_107c&pid_0003#mpc03"
-#define DEVICE_SET 1
-#define DEVICE_HANDLE 0x100
+#define DEVICE_SET ((void *)&deviceSet)
+#define DEVICE_HANDLE ((void *)&opened)
 
 typedef struct { int Size; unsigned short VendorID, ProductID, VersionNumber; } HIDD_ATTRIBUTES;
 
 static unsigned char config[MEMORY];
 static int configCount, configCrc;
-static int opened, receiving, expectedCrc, expectedCount, receivedCount, readIndex;
+static int deviceSet, opened, receiving, expectedCrc, expectedCount, receivedCount, readIndex;
 static unsigned char answer[REPORT];
 static int answerWaiting;
 
@@ -77,42 +78,43 @@ int HidD_GetHidGuid(unsigned char *guid)
     return 1;
 }
 
-unsigned int SetupDiGetClassDevs(void *classGuid, const char *enumerator, unsigned int hwndParent, unsigned int flags)
+void *SetupDiGetClassDevs(void *classGuid, const char *enumerator, unsigned int hwndParent, unsigned int flags)
 {
     return DEVICE_SET;
 }
 
-int SetupDiEnumDeviceInterfaces(unsigned int set, unsigned int infoData, void *classGuid, int memberIndex, void *interfaceData)
+int SetupDiEnumDeviceInterfaces(void *set, unsigned int infoData, void *classGuid, int memberIndex, void *interfaceData)
 {
     return set == DEVICE_SET && memberIndex == 0 && getenv("MPC03_UNPLUGGED") == NULL;
 }
 
-int SetupDiGetDeviceInterfaceDetail(unsigned int set, void *interfaceData, unsigned char *detail, int detailSize, int *requiredSize, int infoData)
+int SetupDiGetDeviceInterfaceDetail(void *set, void *interfaceData, unsigned char *detail, int detailSize, int *requiredSize, int infoData)
 {
     int size = 4 + (int)sizeof(DEVICE_PATH);
     *requiredSize = size;
-    if (detail == NULL || detailSize < size)
+    /* cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA_A: 8 in a 64-bit process, 5 in a 32-bit one */
+    if (detail == NULL || detailSize < size || *(unsigned int *)detail != (sizeof(void *) == 8 ? 8 : 5))
         return 0;
     memcpy(detail + 4, DEVICE_PATH, sizeof(DEVICE_PATH));
     return 1;
 }
 
-int SetupDiDestroyDeviceInfoList(unsigned int set)
+int SetupDiDestroyDeviceInfoList(void *set)
 {
     return set == DEVICE_SET;
 }
 
-int CreateFile(const char *fileName, unsigned int access, unsigned int shareMode, unsigned int security,
+void *CreateFile(const char *fileName, unsigned int access, unsigned int shareMode, unsigned int security,
                unsigned int creation, unsigned int flags, unsigned int templateFile)
 {
     if (strcmp(fileName, DEVICE_PATH) != 0 || getenv("MPC03_UNPLUGGED") != NULL)
-        return -1;
+        return (void *)-1;
     opened = 1;
     receiving = answerWaiting = 0;
     return DEVICE_HANDLE;
 }
 
-int HidD_GetAttributes(int handle, HIDD_ATTRIBUTES *attributes)
+int HidD_GetAttributes(void *handle, HIDD_ATTRIBUTES *attributes)
 {
     if (handle != DEVICE_HANDLE || !opened)
         return 0;
@@ -122,7 +124,7 @@ int HidD_GetAttributes(int handle, HIDD_ATTRIBUTES *attributes)
     return 1;
 }
 
-int CloseHandle(int handle)
+int CloseHandle(void *handle)
 {
     if (handle != DEVICE_HANDLE || !opened)
         return 0;
@@ -130,7 +132,7 @@ int CloseHandle(int handle)
     return 1;
 }
 
-int ReadFile(int handle, unsigned char *buffer, int count, int *read, int overlapped)
+int ReadFile(void *handle, unsigned char *buffer, int count, int *read, int overlapped)
 {
     *read = 0;
     if (handle != DEVICE_HANDLE || !opened || !answerWaiting || count != REPORT)
@@ -141,7 +143,7 @@ int ReadFile(int handle, unsigned char *buffer, int count, int *read, int overla
     return 1;
 }
 
-int WriteFile(int handle, const unsigned char *buffer, int count, int *written, int overlapped)
+int WriteFile(void *handle, const unsigned char *buffer, int count, int *written, int overlapped)
 {
     *written = 0;
     if (handle != DEVICE_HANDLE || !opened || count != REPORT)

@@ -31,9 +31,9 @@ namespace SCProgrammerDotNetHelpers.Tests
             }
         }
 
-        private static byte[] Block()
+        private static byte[] Block(int length = 512)
         {
-            byte[] data = new byte[512];
+            byte[] data = new byte[length];
             new Random(3).NextBytes(data);
             return data;
         }
@@ -49,6 +49,19 @@ namespace SCProgrammerDotNetHelpers.Tests
             byte[] data = Block();
             Assert.Equal(0, Answering(() => new MPC03Functions().WriteBLKFile(ref data)));
             Assert.Equal("Write Command", captions.Last());
+        }
+
+        [Fact]
+        public void WriteBLKFileGivesUpOnAPacketTheBoardDoesNotAcknowledge()
+        {
+            //The board takes 512 bytes and leaves the packet after them unanswered
+            byte[] data = Block(520);
+            int result = 0;
+            System.Threading.Thread job = new System.Threading.Thread(() => result = Answering(() => new MPC03Functions().WriteBLKFile(ref data))) { IsBackground = true };
+            job.Start();
+            Assert.True(job.Join(TimeSpan.FromSeconds(30)), "WriteBLKFile hung");
+            Assert.Equal(1, result);
+            Assert.Equal("Write Error", captions.Last());
         }
 
         [Fact]
@@ -84,7 +97,10 @@ namespace SCProgrammerDotNetHelpers.Tests
         [Fact]
         public void FindIgnoresOtherDevices()
         {
-            Assert.False(new USBFunctions().Find(0x1234, 0x0003));
+            USBFunctions usb = new USBFunctions();
+            Assert.True(usb.Find(0x107C, 0x0003));
+            usb.TerminateUSBThread();
+            Assert.False(usb.Find(0x1234, 0x0003));
         }
     }
 }

@@ -311,21 +311,23 @@ namespace SCProgrammerDotNetHelpers.MPC03
                             }
                             else
                             {
-                                retryCounter = 0;
+                                retryCounter++;
                                 running = true;
                             }
                         }
                         else
                         {
+                            retryCounter++;
                             running = true;
                         }
                     }
                     else
                     {
+                        retryCounter++;
                         running = true;
                     }
 
-                } while (running == true || retryCounter < 3);
+                } while (running == true && retryCounter < 3);
                                       
 
             } while (index < data.Length && running == false);

@@ -48,34 +48,34 @@ namespace SCProgrammerDotNetHelpers.USB
         private const uint FILE_SHARE_WRITE = 0x02;
         private const int OPEN_EXISTING = 3;
 
-        private int HIDHandle;
+        private IntPtr HIDHandle;
         public ushort Version;
         public bool DeviceFound = false;
 
         //For DLL imports
         [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevs")]
-        private static extern uint SetupDiGetClassDevs(GUID ClassGuid, string Enumerator, uint hwndParent, uint Flags);
+        private static extern IntPtr SetupDiGetClassDevs(GUID ClassGuid, string Enumerator, uint hwndParent, uint Flags);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern int SetupDiEnumDeviceInterfaces(uint DeviceInfoSet, uint DeviceInfoData, GUID InterfaceClassGuid, int MemberIndex, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData);
+        private static extern int SetupDiEnumDeviceInterfaces(IntPtr DeviceInfoSet, uint DeviceInfoData, GUID InterfaceClassGuid, int MemberIndex, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern int SetupDiGetDeviceInterfaceDetail(uint DeviceInfoSet, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData, int DeviceInterfaceDetailData, int DeviceInterfaceDetailDataSize, ref int RequiredSize, int DeviceInfoData);
+        private static extern int SetupDiGetDeviceInterfaceDetail(IntPtr DeviceInfoSet, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData, int DeviceInterfaceDetailData, int DeviceInterfaceDetailDataSize, ref int RequiredSize, int DeviceInfoData);
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetail", SetLastError = true)]
-        private static extern int SetupDiGetDeviceInterfaceDetail2(uint DeviceInfoSet, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData, [In, Out] byte[] DeviceInterfaceDetailData, int DeviceInterfaceDetailDataSize, ref int RequiredSize, int DeviceInfoData);
+        private static extern int SetupDiGetDeviceInterfaceDetail2(IntPtr DeviceInfoSet, [In, Out] SP_DEVICE_INTERFACE_DATA DeviceInterfaceData, [In, Out] byte[] DeviceInterfaceDetailData, int DeviceInterfaceDetailDataSize, ref int RequiredSize, int DeviceInfoData);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern int SetupDiDestroyDeviceInfoList(uint DeviceInfoSet);
+        private static extern int SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet);
 
         [DllImport("hid.dll")]
-        private static extern int HidD_GetAttributes(int HidDeviceObject, HIDD_ATTRIBUTES Attributes);
+        private static extern int HidD_GetAttributes(IntPtr HidDeviceObject, HIDD_ATTRIBUTES Attributes);
 
         [DllImport("hid.dll")]
         private static extern int HidD_GetHidGuid(GUID HidGuid);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern int CreateFile(
+        private static extern IntPtr CreateFile(
         string lpFileName,
         UInt32 dwDesiredAccess,
         UInt32 dwShareMode,
@@ -86,11 +86,11 @@ namespace SCProgrammerDotNetHelpers.USB
         );
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern int CloseHandle(int hObject);
+        private static extern int CloseHandle(IntPtr hObject);
 
         [DllImport("kernel32.dll", SetLastError = true)]        
         private static extern unsafe bool ReadFile(
-        int hFile,
+        IntPtr hFile,
         void* lpBuffer,
         int nBytesToRead,
         int* nBytesRead,
@@ -99,7 +99,7 @@ namespace SCProgrammerDotNetHelpers.USB
 
         [DllImport("kernel32.dll", SetLastError = true)]        
         private static extern unsafe bool WriteFile(
-        int hFile,
+        IntPtr hFile,
         void* lpBuffer,
         int nBytesToRead,
         int* nBytesRead,
@@ -112,7 +112,7 @@ namespace SCProgrammerDotNetHelpers.USB
             GUID gClass = new GUID();
             int status = 0;
             int getInterfaceIndex = 0;
-            uint guid = 0;
+            IntPtr guid = IntPtr.Zero;
             int bufferSize = 0;
             SP_DEVICE_INTERFACE_DATA spDevInterface = new SP_DEVICE_INTERFACE_DATA();
             spDevInterface.InterfaceClassGuid = new GUID();
@@ -120,6 +120,7 @@ namespace SCProgrammerDotNetHelpers.USB
             int requiredSize = 0;
             HIDD_ATTRIBUTES Attributes = new HIDD_ATTRIBUTES();
             byte[] detailData = null;
+            DeviceFound = false;
 
 
             status = HidD_GetHidGuid(gClass);
@@ -134,7 +135,7 @@ namespace SCProgrammerDotNetHelpers.USB
                     SetupDiGetDeviceInterfaceDetail(guid, spDevInterface, 0, 0, ref bufferSize, 0);// Get buffer size
                     requiredSize = bufferSize;
                     detailData = new byte[bufferSize];
-                    detailData[0] = 5;
+                    detailData[0] = (byte)(IntPtr.Size == 8 ? 8 : 5); // cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA
 
                     SetupDiGetDeviceInterfaceDetail2(guid, spDevInterface, detailData, requiredSize, ref bufferSize, 0);
                     String devPath = string.Empty;
