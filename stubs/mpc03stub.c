@@ -105,7 +105,7 @@ int SetupDiDestroyDeviceInfoList(void *set)
 }
 
 void *CreateFile(const char *fileName, unsigned int access, unsigned int shareMode, unsigned int security,
-               unsigned int creation, unsigned int flags, unsigned int templateFile)
+                 unsigned int creation, unsigned int flags, unsigned int templateFile)
 {
     if (strcmp(fileName, DEVICE_PATH) != 0 || getenv("MPC03_UNPLUGGED") != NULL)
         return (void *)-1;
