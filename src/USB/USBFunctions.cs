@@ -80,7 +80,7 @@ namespace SCProgrammerDotNetHelpers.USB
         UInt32 dwDesiredAccess,
         UInt32 dwShareMode,
         UInt32 lpSecurityAttributes,
-        UInt32 swCreationDisposition,
+        UInt32 dwCreationDisposition,
         UInt32 dwFlagsAndAttributes,
         UInt32 hTemplateFile
         );
@@ -101,8 +101,8 @@ namespace SCProgrammerDotNetHelpers.USB
         private static extern unsafe bool WriteFile(
         IntPtr hFile,
         void* lpBuffer,
-        int nBytesToRead,
-        int* nBytesRead,
+        int nBytesToWrite,
+        int* nBytesWritten,
         int overlapped
         );
         //Find target matching VID/PID
@@ -112,7 +112,7 @@ namespace SCProgrammerDotNetHelpers.USB
             GUID gClass = new GUID();
             int status = 0;
             int getInterfaceIndex = 0;
-            IntPtr guid = IntPtr.Zero;
+            IntPtr deviceInfoSet = IntPtr.Zero;
             int bufferSize = 0;
             SP_DEVICE_INTERFACE_DATA spDevInterface = new SP_DEVICE_INTERFACE_DATA();
             spDevInterface.InterfaceClassGuid = new GUID();
@@ -124,20 +124,20 @@ namespace SCProgrammerDotNetHelpers.USB
 
 
             status = HidD_GetHidGuid(gClass);
-            guid = SetupDiGetClassDevs(gClass, devicePath, 0, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
+            deviceInfoSet = SetupDiGetClassDevs(gClass, devicePath, 0, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
 
             do
             {
                 spDevInterface.cbSize = Marshal.SizeOf(spDevInterface);
-                status = SetupDiEnumDeviceInterfaces(guid, 0, gClass, getInterfaceIndex, spDevInterface);
+                status = SetupDiEnumDeviceInterfaces(deviceInfoSet, 0, gClass, getInterfaceIndex, spDevInterface);
                 if (status != 0)
                 {
-                    SetupDiGetDeviceInterfaceDetail(guid, spDevInterface, 0, 0, ref bufferSize, 0);// Get buffer size
+                    SetupDiGetDeviceInterfaceDetail(deviceInfoSet, spDevInterface, 0, 0, ref bufferSize, 0);// Get buffer size
                     requiredSize = bufferSize;
                     detailData = new byte[bufferSize];
                     detailData[0] = (byte)(IntPtr.Size == 8 ? 8 : 5); // cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA
 
-                    SetupDiGetDeviceInterfaceDetail2(guid, spDevInterface, detailData, requiredSize, ref bufferSize, 0);
+                    SetupDiGetDeviceInterfaceDetail2(deviceInfoSet, spDevInterface, detailData, requiredSize, ref bufferSize, 0);
                     String devPath = string.Empty;
                     System.Text.ASCIIEncoding encoder = new System.Text.ASCIIEncoding();
                     devPath = encoder.GetString(detailData, 4, bufferSize - 4);
@@ -158,7 +158,7 @@ namespace SCProgrammerDotNetHelpers.USB
                 }
                 getInterfaceIndex++;
             } while ((status != 0) && (DeviceFound != true));
-            SetupDiDestroyDeviceInfoList(guid);
+            SetupDiDestroyDeviceInfoList(deviceInfoSet);
             return DeviceFound;
         }
       
