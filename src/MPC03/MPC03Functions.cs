@@ -20,7 +20,7 @@ namespace SCProgrammerDotNetHelpers.MPC03
     [ClassInterface(ClassInterfaceType.None)]
     public class MPC03Functions : IMPC03Functions
     {
-        //readCommandOptions used to simplify BuidReadCommand() and create more descriptive code
+        //ReadCommand used to simplify BuildReadCommand() and create more descriptive code
         private enum ReadCommand 
         {
             Initial,
@@ -190,14 +190,12 @@ namespace SCProgrammerDotNetHelpers.MPC03
         private bool sendWriteCommand(ref byte[] data)
         {           
             CumCRC16 checkSum = new CumCRC16();
-            byte lByte;
             int checkSumIn = checkSum.CalculateCRC(ref data);
             //Send 0x0 0x10 [checksum] 0x2 0x0
             IOBuffer[0] = 0x00;
             IOBuffer[1] = 0x10;
             IOBuffer[2] = (byte)((checkSumIn >> 8) & 0xFF);
-            lByte =(byte)(checkSumIn & 0xFF);
-            IOBuffer[3] = lByte;
+            IOBuffer[3] = (byte)(checkSumIn & 0xFF);
             IOBuffer[4] = 0x02;
             IOBuffer[5] = 0x00;
             if (usb.Write(IOBuffer) == true)
